@@ -7,7 +7,6 @@ using MailKit;
 using MimeKit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SageService;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -383,7 +382,7 @@ namespace Melvazo.HttpServer.Modules {
             if (!string.IsNullOrEmpty(folder)) {
                 MelvazoDbUtils dbUtils = new MelvazoDbUtils(MelvazoCommonData, folder, false, lang, ConfigIni);
                 try {
-                    AccountInfoAvailableSubmitJson data = dbUtils.GetAccountInfoAvailable(application, docId);
+                    AccountingInfoAvailable data = dbUtils.GetAccountInfoAvailable(application, docId);
                     string json = JsonConvert.SerializeObject(data);
                     Response(response, HttpStatusCode.OK, json, Encoding.UTF8, MimeType.Json);
                     Logger.Info.Info("GetAccountInfoAvailable: Ok");
@@ -418,7 +417,7 @@ namespace Melvazo.HttpServer.Modules {
             if (!string.IsNullOrEmpty(folder)) {
                 MelvazoDbUtils dbUtils = new MelvazoDbUtils(MelvazoCommonData, folder, false, lang, ConfigIni);
                 try {
-                    AccountInfoDataSubmitJson data = dbUtils.GetAccountingInfo(application, docId);
+                    AccountingInfo data = dbUtils.GetAccountingInfo(application, docId);
                     string json = JsonConvert.SerializeObject(data);
                     Response(response, HttpStatusCode.OK, json, Encoding.UTF8, MimeType.Json);
                     Logger.Info.Info("GetAccountingInfo: Ok");
@@ -447,7 +446,7 @@ namespace Melvazo.HttpServer.Modules {
             if (!string.IsNullOrEmpty(folder)) {
                 MelvazoDbUtils dbUtils = new MelvazoDbUtils(MelvazoCommonData, folder, false, Language, ConfigIni);
                 try {
-                    List<ConfigSubmitJson> circuits = dbUtils.GetAccountInfoConfig(application);
+                    AccountingInfoConfig circuits = dbUtils.GetAccountInfoConfig(application);
                     string json = JsonConvert.SerializeObject(circuits);
                     Response(response, HttpStatusCode.OK, json, Encoding.UTF8, MimeType.Json);
                     Logger.Info.Info("getAccountInfoConfig: Ok");
@@ -1307,6 +1306,16 @@ namespace Melvazo.HttpServer.Modules {
         private string addChildrenFS(FileInfo fileInfo) {
             string html = "{comment:'',text:'" + fileInfo.Name + "',leaf:true},";
             return html;
+        }
+
+        private void Response(IHttpResponse response, HttpStatusCode status, string body, Encoding encoding, MimeType mimeType) {
+            Response(response, status, encoding.GetBytes(body), encoding, mimeType);
+        }
+
+        private void Response(IHttpResponse response, HttpStatusCode status, byte[] body, Encoding encoding, MimeType mimeType) {
+            response.Status = status;
+            response.ContentType = mimeType + "; charset=" + encoding.WebName;
+            response.Body.Write(body, 0, body.Length);
         }
     }
 }

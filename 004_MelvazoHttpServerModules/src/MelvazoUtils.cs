@@ -5,6 +5,8 @@ using Newtonsoft.Json.Linq;
 using PdfSharp.Pdf;
 using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
+using PdfSharp.Fonts;
+using PdfSharp.Snippets.Font;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +24,12 @@ namespace Melvazo.HttpServer.Modules
 {
 	public static class MelvazoUtils
 	{
+		static MelvazoUtils()
+		{
+			// Calibri, which createpdf asks for, is missing on Linux: PDFsharp then takes a font it finds.
+			GlobalFontSettings.FallbackFontResolver = new FailsafeFontResolver();
+		}
+
 		[DllImport("kernel32.dll")]
 		private static extern int GetPrivateProfileString(String section, String key, String def, StringBuilder retVal, int size, String filePath);
 

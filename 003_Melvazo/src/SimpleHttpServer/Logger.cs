@@ -1,6 +1,5 @@
 using log4net;
 using log4net.Repository.Hierarchy;
-using Melvazo.BD;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Org.BouncyCastle.Utilities.Collections;

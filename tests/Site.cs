@@ -50,7 +50,7 @@ namespace Tests
         }
 
         /// <summary>Sends a request; a form makes it a POST unless a method is given.</summary>
-        public (HttpStatusCode Status, string Body, byte[] Bytes) Send(string path, string form = null, string method = null)
+        public (HttpStatusCode Status, string Body) Send(string path, string form = null, string method = null)
         {
             var request = new HttpRequestMessage(new HttpMethod(method ?? (form == null ? "GET" : "POST")), root + path);
             if (form != null)
@@ -58,8 +58,7 @@ namespace Tests
                 request.Content = new StringContent(form, Encoding.UTF8, "application/x-www-form-urlencoded");
             }
             HttpResponseMessage response = http.SendAsync(request).Result;
-            byte[] bytes = response.Content.ReadAsByteArrayAsync().Result;
-            return (response.StatusCode, Encoding.UTF8.GetString(bytes), bytes);
+            return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
         }
 
         public static string Form(params string[] namesAndValues)

@@ -34,8 +34,8 @@ namespace Tests
                 Assert.Contains("pcid: \"JDOE\"", backup.Body);
                 Assert.Contains("backup: \"ANNA\"", backup.Body);
 
-                Assert.Equal((HttpStatusCode.Forbidden, "{success: false, msg: \"NO ACCESS\"}"), Pick(site.Send("/file/login", Login("jdoe", "wrong"))));
-                Assert.Equal((HttpStatusCode.Forbidden, "{success: false, msg: \"NO APPROVAL\"}"), Pick(site.Send("/file/login", Login("bob", "pw"))));
+                Assert.Equal((HttpStatusCode.Forbidden, "{success: false, msg: \"NO ACCESS\"}"), site.Send("/file/login", Login("jdoe", "wrong")));
+                Assert.Equal((HttpStatusCode.Forbidden, "{success: false, msg: \"NO APPROVAL\"}"), site.Send("/file/login", Login("bob", "pw")));
 
                 Environment.SetEnvironmentVariable("APPROVALUSERS_INI", Path.Combine(site.Dir, "missing.ini"));
                 var unreadable = site.Send("/file/login", Login("jdoe", "secret"));
@@ -44,10 +44,6 @@ namespace Tests
             }
         }
 
-        private static (HttpStatusCode, string) Pick((HttpStatusCode Status, string Body, byte[] Bytes) answer)
-        {
-            return (answer.Status, answer.Body);
-        }
 
         [Fact]
         public void CheckLoginComparesTheCodeThatLoginGave()
@@ -104,9 +100,9 @@ namespace Tests
                 Environment.SetEnvironmentVariable("CMD_EXE_LOG", log);
                 Environment.SetEnvironmentVariable("PATH", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
 
-                Assert.Equal((HttpStatusCode.Forbidden, "No Access"), Pick(site.Send("/file/restart?pcid=JDOE&date=20261214&pass=" + Md5("JDOEmelvazo20261213"))));
+                Assert.Equal((HttpStatusCode.Forbidden, "No Access"), site.Send("/file/restart?pcid=JDOE&date=20261214&pass=" + Md5("JDOEmelvazo20261213")));
                 Assert.False(File.Exists(log));
-                Assert.Equal((HttpStatusCode.OK, "Success"), Pick(site.Send("/file/restart?pcid=JDOE&date=20261214&pass=" + Md5("JDOEmelvazo20261214").ToLower())));
+                Assert.Equal((HttpStatusCode.OK, "Success"), site.Send("/file/restart?pcid=JDOE&date=20261214&pass=" + Md5("JDOEmelvazo20261214").ToLower()));
                 for (int i = 0; i < 50 && !File.Exists(log); i++)
                 {
                     System.Threading.Thread.Sleep(100);

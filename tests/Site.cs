@@ -21,7 +21,8 @@ namespace Tests
         private readonly Server server;
         private readonly HttpClient http = new HttpClient();
 
-        public Site()
+        /// <param name="configIni">config.ini's text; by default PATH is the temporary folder.</param>
+        public Site(string configIni = null)
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "melvazo-" + Guid.NewGuid())).FullName;
@@ -42,7 +43,7 @@ namespace Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            File.WriteAllText(Path.Combine(Dir, "config.ini"), "[PATHBOB]\nPATH=" + Dir + "\n[OPTIONS]\nDEBUG=0\n");
+            File.WriteAllText(Path.Combine(Dir, "config.ini"), configIni ?? "[PATHBOB]\nPATH=" + Dir + "\n[OPTIONS]\nDEBUG=0\n");
             File.WriteAllText(Path.Combine(Dir, "config.json"), "{\"melvazo\":{\"melvazoCommonData\":\"Data Source=" + Common + "\"},\"www\":\"www\",\"address\":\"127.0.0.1\",\"port\":" + port + "}");
             File.Copy(Path.Combine(bin, "log4net.config"), Path.Combine(Dir, "log4net.config"));
             server = SimpleHttpServer.Program.Start(Dir);

@@ -253,9 +253,9 @@ namespace SimpleHttpServer
             {
                 store.Open(OpenFlags.ReadWrite);
 
-                // Removal happens while the enumerator is live. It walks the collection returned
-                // by store.Certificates, not the store itself.
-                X509Certificate2Enumerator certEnum = store.Certificates.GetEnumerator();
+                // Removal happens while the enumerator is live, so it walks a copy of
+                // store.Certificates: Mono hands back the store's own list.
+                X509Certificate2Enumerator certEnum = new X509Certificate2Collection(store.Certificates).GetEnumerator();
 
                 while (certEnum.MoveNext())
                 {

@@ -35,6 +35,7 @@ namespace Tests
                 Assert.Equal("de-de", site.Send("/file/GetDefaultLang").Body);
             }
             File.Delete(configIni);
+            Directory.Delete(dir, true);
         }
 
         /// <summary>A throwaway certificate whose validity ended at notAfter.</summary>

@@ -87,6 +87,7 @@ namespace Tests
         {
             server.Stop();
             http.Dispose();
+            Directory.Delete(Dir, true);
         }
     }
 }

@@ -23,6 +23,8 @@ namespace SimpleHttpServer
 
         public static string LOG;
 
+        private static readonly string ProgramDirectory = new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName;
+
         private Server server;
 
         public Program()
@@ -37,14 +39,14 @@ namespace SimpleHttpServer
             // Run returns at once, without starting the service, when no service manager runs it.
             if (service.server == null)
             {
-                Start(new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName);
+                Start(ProgramDirectory);
                 Thread.Sleep(Timeout.Infinite);
             }
         }
 
         protected override void OnStart(string[] args)
         {
-            server = Start(new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName);
+            server = Start(ProgramDirectory);
         }
 
         protected override void OnStop()

@@ -34,6 +34,19 @@ namespace Tests
             Assert.Equal(1, ((JsonFeed)wrapper.GetValue("feed")).TotalResults);
             Assert.Equal("K", ((JsonEntry)wrapper.GetValue("entry")).Key);
             Assert.IsType<JsonObject>(wrapper.GetValue("plain"));
+
+            // A feed read inside a larger document keeps its own fields and stops at its end.
+            var reader = new Newtonsoft.Json.JsonTextReader(new StringReader("[{\"$key\":\"F\",\"extra\":{\"$key\":\"X\",\"$totalResults\":9}},{\"$key\":\"G\"}]"));
+            reader.Read();
+            var inner = new JsonFeed();
+            inner.ReadOn(reader);
+            Assert.Equal(("F", (int?)null), (inner.Key, inner.TotalResults));
+            Assert.True(reader.Read() && reader.TokenType == Newtonsoft.Json.JsonToken.StartObject);
+
+            JsonArray nested = JsonArray.Parse("[[1,2],3]");
+            Assert.Equal(new object[] { 1, 2 }, ((JsonArray)nested.Objects[0]).Objects);
+            Assert.Equal(3, nested.Objects[1]);
+            Assert.Throws<OverflowException>(() => JsonObject.Parse("{\"id\":4294967297}"));
         }
 
         [Fact]
@@ -70,6 +83,11 @@ namespace Tests
             string expected = string.Concat(MD5.Create().ComputeHash(bytes).Select(b => b.ToString("x2")));
             Assert.Equal(expected, FileHelper.CheckSum(file));
             Assert.Matches("^[0-9a-f]{32}$", FileHelper.CheckSum(file));
+            // Held open by a reader that lets others only read.
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.Equal(expected, FileHelper.CheckSum(file));
+            }
             File.Delete(file);
         }
     }

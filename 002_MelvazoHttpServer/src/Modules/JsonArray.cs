@@ -54,6 +54,10 @@ namespace Melvazo.HttpServer.Modules
                         {
                             value = this.GetObjectOn(jsonReader);
                         } break;
+                        case Newtonsoft.Json.JsonToken.StartArray:
+                        {
+                            value = this.GetArrayOn(jsonReader);
+                        } break;
                         case Newtonsoft.Json.JsonToken.String:
                         {
                             value = this.GetStringOn(jsonReader);

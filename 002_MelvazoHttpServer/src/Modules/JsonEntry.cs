@@ -59,9 +59,8 @@ namespace Melvazo.HttpServer.Modules
             if (Updated.HasValue)
             {
                 jsonWriter.WritePropertyName("$updated");
-                // The value is formatted as stored, with a literal T and Z, and nothing here
-                // converts it to UTC. ':' takes the current culture's time separator.
-                jsonWriter.WriteValue(Updated.Value.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                // Written in UTC, whatever the current culture.
+                jsonWriter.WriteValue(Updated.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture));
             }
             if (!String.IsNullOrEmpty(Etag))
             {

@@ -51,7 +51,7 @@ namespace Melvazo.HttpServer.Modules
             jsonReader.Read();
             if (jsonReader.TokenType == Newtonsoft.Json.JsonToken.StartObject)
             {
-                while (jsonReader.Read())
+                while (jsonReader.Read() && jsonReader.TokenType != Newtonsoft.Json.JsonToken.EndObject)
                 {
                     if (jsonReader.TokenType == Newtonsoft.Json.JsonToken.PropertyName)
                     {
@@ -96,6 +96,7 @@ namespace Melvazo.HttpServer.Modules
                                 break;
                             default:
                                 {
+                                    jsonReader.Skip();
                                 }
                                 break;
                         }

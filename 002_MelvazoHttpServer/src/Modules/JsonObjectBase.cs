@@ -113,10 +113,9 @@ namespace Melvazo.HttpServer.Modules
 
         protected int? GetIntegerOn(JsonReader jsonReader)
         {
-            // Json.NET boxes integers as long, so unboxing straight to int would throw; the
-            // narrowing cast silently wraps values outside the int range, e.g. 4294967297 becomes
-            // 1.
-            if (jsonReader.TokenType == JsonToken.Integer) return (int)(long)jsonReader.Value;
+            // Json.NET boxes integers as long, so unboxing straight to int would throw; a value
+            // outside the int range throws OverflowException.
+            if (jsonReader.TokenType == JsonToken.Integer) return checked((int)(long)jsonReader.Value);
             // Throws on non-numeric or out-of-range strings.
             if (jsonReader.TokenType == JsonToken.String) return int.Parse((string)jsonReader.Value);
             return null;

@@ -17,7 +17,7 @@ namespace Melvazo.Tools
             FileStream fileStream = null;
             try
             {
-                fileStream = new FileStream(fileName, FileMode.Open);
+                fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 // Reads the whole file into memory; a file over 2 GB overflows the int cast below.
                 byte[] buffer = new byte[fileStream.Length];
                 // A single Read may return fewer bytes than asked; the count is not checked.

@@ -52,7 +52,8 @@ namespace Tests
         {
             using (var site = Documents())
             {
-                JToken suppliers = Leaves(site.Send("/file/tree?access=true&pcid=JDOE&folder=DEMO&todo=true&filterW=true&filterV=false&filterR=false").Body);
+                string access = "/file/tree?access=true&pcid=JDOE&folder=DEMO&docId=D1&cd=" + site.AccessCode("jdoe", "secret", "D1");
+                JToken suppliers = Leaves(site.Send(access + "&todo=true&filterW=true&filterV=false&filterR=false").Body);
                 Assert.Equal("SUP1 (Supplier One)", (string)suppliers.Single()["text"]);
                 JToken d1 = suppliers[0]["children"][0];
                 Assert.Equal(new[] { "D1", "D4" }, suppliers[0]["children"].Select(leaf => (string)leaf["guid"]));
@@ -60,14 +61,17 @@ namespace Tests
                     new[] { "status", "userstatus", "iconCls", "circuitName", "focus", "nbrDueDays", "name" }.Select(key => (string)d1[key]));
                 Assert.Contains("Anna Smith (ANNA)&nbsp;Commentaire</p><p class='comment'>&nbsp;Please check", (string)d1["comment"]);
 
-                JToken all = Leaves(site.Send("/file/tree?access=true&pcid=JDOE&folder=DEMO&todo=true&filterW=true&filterV=true&filterR=true&filterText=CIRCUIT%3DFIN").Body);
+                JToken all = Leaves(site.Send(access + "&todo=true&filterW=true&filterV=true&filterR=true&filterText=CIRCUIT%3DFIN").Body);
                 Assert.Equal(new[] { "D1", "D2", "D3" }, all.SelectMany(supplier => supplier["children"]).Select(leaf => (string)leaf["guid"]));
                 Assert.Equal(new[] { "tree-leaf-VALID", "tree-leaf-REFUSE" }, all[1]["children"].Select(leaf => (string)leaf["iconCls"]));
 
-                JToken found = Leaves(site.Send("/file/tree?access=true&pcid=JDOE&folder=DEMO&todo=true&filterText=GLOBAL%3Dchairs").Body);
+                JToken found = Leaves(site.Send(access + "&todo=true&filterText=GLOBAL%3Dchairs").Body);
                 Assert.Equal("D1", (string)found.Single()["children"].Single()["guid"]);
+                Assert.Equal("{\"text\":\"files\",\"children\":[]}", site.Send(access + "&todo=true&filterW=false&filterV=false&filterR=false").Body);
 
                 Assert.Equal("", site.Send("/file/tree?pcid=JDOE&folder=DEMO&todo=true").Body);
+                Assert.Equal("", site.Send("/file/tree?access=true&pcid=JDOE&folder=DEMO&docId=D1&todo=true").Body);
+                Assert.Equal("", site.Send(access.Replace("pcid=JDOE", "pcid=ANNA") + "&todo=true").Body);
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using HttpServer.SDATA.SDataQueryLanguage;
 using Ionic.Zip;
@@ -54,6 +55,32 @@ namespace Tests
                 Right = new SDataQueryLiteralInteger { Value = 1 }
             };
             Assert.Throws<NullReferenceException>(() => converter.Convert(unknown));
+
+            // Date functions are values within the condition; a decimal keeps its point in any culture.
+            Func<string, SDataQueryExpression[], SDataQueryFunction> call = (name, arguments) => new SDataQueryFunction { Name = name, Arguments = arguments.ToList() };
+            var code = new SDataQueryIdentifier { IdentifierName = "Code" };
+            var dates = new SDataQueryBinaryOperation
+            {
+                Operator = BinaryOperator.And,
+                Left = new SDataQueryBinaryOperation { Operator = BinaryOperator.Ge, Left = call("hour", new[] { code }), Right = new SDataQueryLiteralDecimal { Value = 8.5m } },
+                Right = new SDataQueryBetween
+                {
+                    Expression = code,
+                    LowerBound = call("dateSub", new SDataQueryExpression[] { new SDataQueryLiteralInteger { Value = 3 }, call("currentDate", new SDataQueryExpression[0]) }),
+                    UpperBound = call("timestampSub", new SDataQueryExpression[] { new SDataQueryLiteralInteger { Value = 500 }, call("currentTime", new SDataQueryExpression[0]) })
+                }
+            };
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-BE");
+            try
+            {
+                Assert.Equal("((DatePart(Hour, Code) >= 8.5) AND (Code BETWEEN DATEADD(DAY, -(3), CONVERT(VARCHAR(10),GETDATE(),101))"
+                    + " AND DATEADD(MILLISECOND, -(500), CONVERT(VARCHAR(8),GETDATE(),108))))", converter.Convert(dates));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -62,6 +62,13 @@ namespace Tests
             return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
         }
 
+        /// <summary>The access code that /file/login gives the user for a document of folder DEMO.</summary>
+        public string AccessCode(string user, string password, string docId)
+        {
+            string form = Form("username", user, "pass64", Convert.ToBase64String(Encoding.UTF8.GetBytes(password)), "folder", "DEMO", "docid", docId);
+            return (string)Newtonsoft.Json.Linq.JObject.Parse(Send("/file/login", form).Body)["cd"];
+        }
+
         public static string Form(params string[] namesAndValues)
         {
             return string.Join("&", Enumerable.Range(0, namesAndValues.Length / 2)

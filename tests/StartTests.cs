@@ -28,7 +28,7 @@ namespace Tests
             {
                 var good = site.Send("/file/login", Login("jdoe", "secret"));
                 Assert.Equal(HttpStatusCode.OK, good.Status);
-                Assert.Contains("docid: \"D1\", pcid: \"JDOE\", folder: \"DEMO\", cd: \"" + Md5("D1melvazoJDOE") + "\"", good.Body);
+                Assert.Matches("docid: \"D1\", pcid: \"JDOE\", folder: \"DEMO\", cd: \"[0-9A-F]{32}\"", good.Body);
 
                 var backup = site.Send("/file/login", Login("anna", "pw", "jdoe"));
                 Assert.Contains("pcid: \"JDOE\"", backup.Body);
@@ -50,9 +50,18 @@ namespace Tests
         {
             using (var site = new Site())
             {
-                Assert.Equal("Access", site.Send("/file/checkLogin?docId=D1&pcid=JDOE&folder=DEMO&cd=" + Md5("D1melvazoJDOE")).Body);
-                Assert.Equal("No Access", site.Send("/file/checkLogin?docId=D1&pcid=JDOE&folder=DEMO&cd=" + Md5("D2melvazoJDOE")).Body);
+                string cd = site.AccessCode("jdoe", "secret", "D1");
+                Assert.Equal("Access", site.Send("/file/checkLogin?docId=D1&pcid=JDOE&folder=DEMO&cd=" + cd).Body);
+                Assert.Equal("No Access", site.Send("/file/checkLogin?docId=D2&pcid=JDOE&folder=DEMO&cd=" + cd).Body);
+                // The document and the user alone don't make the code.
+                Assert.Equal("No Access", site.Send("/file/checkLogin?docId=D1&pcid=JDOE&folder=DEMO&cd=" + Md5("D1melvazoJDOE")).Body);
                 Assert.Equal("Url Parameters Missed", site.Send("/file/checkLogin?docId=D1&pcid=JDOE&folder=DEMO&cd=").Body);
+
+                // ANNA is JDOE's backup; a backup who is no user, or a user with no backup, is refused.
+                Site.Sql(site.Common, "INSERT INTO USERS (PCID, ISAPPROVAL) VALUES ('U1', 'Y')");
+                Assert.Equal("Access", site.Send("/file/checkLogin?docId=D1&pcid=JDOE&folder=DEMO&bckUser=ANNA&cd=" + cd).Body);
+                Assert.Equal("Url Parameters Missed", site.Send("/file/checkLogin?docId=D1&pcid=JDOE&folder=DEMO&bckUser=NOBODY&cd=" + cd).Body);
+                Assert.Equal("Url Parameters Missed", site.Send("/file/checkLogin?docId=D1&pcid=U1&folder=DEMO&bckUser=ANNA&cd=" + cd).Body);
             }
         }
 

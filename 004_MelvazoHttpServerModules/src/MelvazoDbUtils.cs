@@ -658,7 +658,7 @@ namespace Melvazo.HttpServer.Modules
             cmd.Parameters.Add(new AdsParameter("CURRENTAPPLEVEL", currentAppLevel));
             cmd.Parameters.Add(new AdsParameter("DOCID", guid.ToUpper()));
 
-            return cmd.ExecuteNonQuery() > 1;
+            return cmd.ExecuteNonQuery() > 0;
         }
 
     internal Tree UpdateWorkFlowFile(MelvazoApplication application, string PCID, string guid, string comment, bool valid, string backupUser, bool pressed)
@@ -1288,7 +1288,8 @@ namespace Melvazo.HttpServer.Modules
                     filtreStatus += " OR ((E.CURRENTAPPLEVEL <= A.APPLEVEL) AND (E.STATUS = 'R'))";
                 }
 
-                filtreCus += " AND (" + filtreStatus.Remove(0, 4) + ")";
+                if (filtreStatus != "")
+                    filtreCus += " AND (" + filtreStatus.Remove(0, 4) + ")";
 
                 // =================================================
                 // =============== MAIN REQUEST EXECUTION===========
@@ -1307,8 +1308,6 @@ namespace Melvazo.HttpServer.Modules
 
                         ((AdsExtendedReader)reader).Filter = filtreCus;
                         ((AdsExtendedReader)reader).ActiveIndex = colPlus;
-                        
-                        cmd.Connection.Close();
 
                         Logger.Request.Info("Table: " + application.Tables[0] + ", WHERE: " + filtreCus + ", INDEX: " + colPlus + " time : " + (DateTime.Now - dtBefore));
                     }
@@ -1351,6 +1350,7 @@ namespace Melvazo.HttpServer.Modules
                         while (readerDateHistory.Read()) {
                             updateHistoryList.Add(getData(readerDateHistory, "DOCID"), getDate(readerDateHistory, "CREATEDATE"));
                         }
+                        readerDateHistory.Close();
                     }
                     if (docList.Count > 0)
                     {
@@ -1375,6 +1375,7 @@ namespace Melvazo.HttpServer.Modules
                             }
                             val.Add(kuser);
                         }
+                        readerDateHistory.Close();
                     }
 
                     reader.Close();
@@ -1790,7 +1791,7 @@ namespace Melvazo.HttpServer.Modules
                             Logger.Request.Info(rqt2 + " time : " + (DateTime.Now - dtBefore));
                             while (readerWrite.Read())
                             {
-                                string user = DecodeUserCode(string.IsNullOrEmpty(getData(reader, "BACKUP")) ? getData(reader, "CREATEDBY") : getData(reader, "BACKUP"));
+                                string user = DecodeUserCode(string.IsNullOrEmpty(getData(readerWrite, "BACKUP")) ? getData(readerWrite, "CREATEDBY") : getData(readerWrite, "BACKUP"));
                                 DateTime createdOn = readerWrite.IsDBNull(readerWrite.GetOrdinal("CREATEDON")) ? DateTime.MinValue : readerWrite.GetDateTime(readerWrite.GetOrdinal("CREATEDON"));
                                 string status = getData(readerWrite, "ACTIONID");
                                 byte[] commentBlob3 = readerWrite.IsDBNull(readerWrite.GetOrdinal("COMMENTS")) ? null : readerWrite.GetBytes(readerWrite.GetOrdinal("COMMENTS"));
@@ -2325,9 +2326,11 @@ namespace Melvazo.HttpServer.Modules
                 if (readerWrite.Read())
                 {
                     string user = ((string.IsNullOrEmpty(getData(readerWrite, "PFIRSTNAME")) ? "" : getData(readerWrite, "PFIRSTNAME") + " ") + getData(readerWrite, "PNAME") + " (" + pcid + ")");
+                    readerWrite.Close();
                     UserDecodeList.Add(pcid, user);
                     return user;
                 }
+                readerWrite.Close();
                 return pcid;
             }
         }
@@ -2530,7 +2533,7 @@ namespace Melvazo.HttpServer.Modules
                         param = new AdsParameter("PCID", backupUser.ToUpper());
                         cmdWrite2.Parameters.Add(param);
 
-                        swApproval = (string)cmdWrite2.ExecuteScalar();
+                        swApproval = (cmdWrite2.ExecuteScalar() as string) ?? "";
 
                         if (swApproval.ToUpper() == "Y")
                         {
@@ -2588,7 +2591,7 @@ namespace Melvazo.HttpServer.Modules
             AdsParameter param = new AdsParameter("PCID", pcid.ToUpper());
             cmd2.Parameters.Add(param);
 
-            string backup = ((string)cmd2.ExecuteScalar()).ToUpper();
+            string backup = ((cmd2.ExecuteScalar() as string) ?? "").ToUpper();
             if (backup == backupUser.ToUpper())
             {
                 Logger.Info.Info("CheckUserBackup: OK access");

@@ -26,6 +26,8 @@ namespace Melvazo.HttpServer.Modules {
 
     public class MelvazoModule : HttpModule {
         private static Assembly resourceAssembly = Assembly.Load("Resources");
+        // Key of the access codes that Login gives; each start draws a new one.
+        private static readonly byte[] AccessKey = new HMACMD5().Key;
 
         [DllImport("kernel32.dll", EntryPoint = "GetPrivateProfileString")]
         private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
@@ -180,14 +182,7 @@ namespace Melvazo.HttpServer.Modules {
                             dbUtils = new MelvazoDbUtils(MelvazoCommonData, folder, false, Language, ConfigIni);
                             if (dbUtils.isMelvazoUpToDate(fApplication)) {
                                 // cd value
-                                string keyCd = docid + "melvazo" + pcid;
-                                byte[] bytesCd = Encoding.ASCII.GetBytes(keyCd);
-                                byte[] hashCd = MD5.Create().ComputeHash(bytesCd);
-                                StringBuilder sbCd = new StringBuilder();
-                                for (int n = 0; n < hashCd.Length; n++) {
-                                    sbCd.Append(hashCd[n].ToString("X2"));
-                                }
-                                string sCd = sbCd.ToString();
+                                string sCd = AccessCode(docid, pcid);
                                 string _backup = string.IsNullOrEmpty(backup) ? "" : ", backup: \"" + backup + "\"";
                                 Response(response, HttpStatusCode.OK, "{success: true, msg: \"" + username + "|" + docid + "|" + folder + "|" + sCd + "\", docid: \"" + docid + "\", pcid: \"" + pcid + "\", folder: \"" + folder + "\", cd: \"" + sCd + "\"" + _backup + "}", Encoding.UTF8, MimeType.Json);
                                 Logger.Info.Info("Login: Access");
@@ -546,7 +541,8 @@ namespace Melvazo.HttpServer.Modules {
                 foreach (string folder in folders) {
                     json += "{name: \"" + folder + "\", value: \"" + folder + "\"},";
                 }
-                json = json.Remove(json.Length - 1);
+                if (folders.Count > 0)
+                    json = json.Remove(json.Length - 1);
                 json += "]}"; ;
                 Response(response, HttpStatusCode.OK, json, Encoding.UTF8, MimeType.Json);
                 Logger.Info.Info("GetFolders: Ok");
@@ -569,7 +565,8 @@ namespace Melvazo.HttpServer.Modules {
                 foreach (string user in users) {
                     json += "{name: \"" + user + "\", value: \"" + user + "\"},";
                 }
-                json = json.Remove(json.Length - 1);
+                if (users.Count > 0)
+                    json = json.Remove(json.Length - 1);
                 json += "]}"; ;
                 Response(response, HttpStatusCode.OK, json, Encoding.UTF8, MimeType.Json);
                 Logger.Info.Info("GetUsers: Ok");
@@ -656,14 +653,7 @@ namespace Melvazo.HttpServer.Modules {
             try {
                 if (docId != "" && pcid != "" && cd != "" && dbUtilsC.CheckUserApproval(application, pcid, bckUser) && dbUtilsC.CheckUserBackup(application, pcid, bckUser)) {
                     if (dbUtils.isMelvazoUpToDate(MelvazoManager.GetApplication("file"))) {
-                        string key = docId + "melvazo" + pcid;
-                        byte[] bytes = Encoding.ASCII.GetBytes(key);
-                        byte[] hash = MD5.Create().ComputeHash(bytes);
-                        StringBuilder sb = new StringBuilder();
-                        for (int n = 0; n < hash.Length; n++) {
-                            sb.Append(hash[n].ToString("X2"));
-                        }
-                        if (sb.ToString() == cd) {
+                        if (AccessCode(docId, pcid) == cd) {
                             Response(response, HttpStatusCode.OK, "Access", Encoding.UTF8, MimeType.Html);
                             Logger.Info.Info("getAccess: Access");
                         } else {
@@ -798,7 +788,7 @@ namespace Melvazo.HttpServer.Modules {
             }
             viewModeGlobal = String.IsNullOrEmpty(viewMode) ? true : viewMode.ToUpper() == "TRUE" ? true : false;
 
-            comment = comment.Replace("{CR}", "\n");
+            comment = (comment ?? "").Replace("{CR}", "\n");
             if (bckuser == "undefined") {
                 bckuser = "";
             }
@@ -857,6 +847,7 @@ namespace Melvazo.HttpServer.Modules {
             string folder = "";
             string cid = "";
             string access = "";
+            string cd = "";
             string filterW = "";
             string filterV = "";
             string filterP = "";
@@ -874,6 +865,7 @@ namespace Melvazo.HttpServer.Modules {
             request.Parameters.TryGetValue("folder", out folder);
             request.Parameters.TryGetValue("cid", out cid);  // client ou fournisseur
             request.Parameters.TryGetValue("access", out access);
+            request.Parameters.TryGetValue("cd", out cd);
             request.Parameters.TryGetValue("filterW", out filterW);
             request.Parameters.TryGetValue("filterV", out filterV);
             request.Parameters.TryGetValue("filterP", out filterP);
@@ -895,7 +887,7 @@ namespace Melvazo.HttpServer.Modules {
 
 
             string json = null;
-            if (access == "true") {
+            if (access == "true" && AccessCode(docId, pcid) == cd) {
                 try {
                     json = GetJsonTree(application, pcid, todo, folder, cid, docId, filterWaiting, filterValidate, filterRefusse, filterType, filterText, lang, docId);
                 } catch (PathNetworkException exception) {
@@ -1306,6 +1298,14 @@ namespace Melvazo.HttpServer.Modules {
         private string addChildrenFS(FileInfo fileInfo) {
             string html = "{comment:'',text:'" + fileInfo.Name + "',leaf:true},";
             return html;
+        }
+
+        /// <summary>
+        /// The code that Login gives for a document and a user, and that checkLogin and the tree ask back.
+        /// </summary>
+        private static string AccessCode(string docId, string pcid) {
+            byte[] hash = new HMACMD5(AccessKey).ComputeHash(Encoding.ASCII.GetBytes(docId + "melvazo" + pcid));
+            return BitConverter.ToString(hash).Replace("-", "");
         }
 
         private void Response(IHttpResponse response, HttpStatusCode status, string body, Encoding encoding, MimeType mimeType) {

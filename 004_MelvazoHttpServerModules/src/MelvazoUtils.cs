@@ -90,14 +90,14 @@ namespace Melvazo.HttpServer.Modules
 		/// </summary>
 		public static byte[] createpdf(string type)
 		{
-			// Message texts come from the "Resources" assembly, so they follow the current UI
-			// culture.
-			Assembly assembly = Assembly.Load("Resources");
-			ResourceManager rm = new ResourceManager("Resources.Resource", assembly);
 			MemoryStream ms = new MemoryStream();
 
 			try
 			{
+				// Message texts come from the "Resources" assembly, so they follow the current UI
+				// culture.
+				Assembly assembly = Assembly.Load("Resources");
+				ResourceManager rm = new ResourceManager("Resources.Resource", assembly);
 				string MessageStr = "";
 
 				if (type == "delete")

@@ -70,7 +70,7 @@ namespace Melvazo.HttpServer.Modules
         {
             // RootConfigName must be set and present in Configs, otherwise every bare identifier
             // resolves to null.
-            if (Configs.ContainsKey(RootConfigName))
+            if (RootConfigName != null && Configs.ContainsKey(RootConfigName))
             {
                 if (Configs[RootConfigName].Map.ContainsKey(expression.IdentifierName))
                 {
@@ -119,7 +119,7 @@ namespace Melvazo.HttpServer.Modules
 
         public string ConvertQueryIdentifier(string expression)
         {
-            if (Configs.ContainsKey(RootConfigName))
+            if (RootConfigName != null && Configs.ContainsKey(RootConfigName))
             {
                 if (Configs[RootConfigName].Map.ContainsKey(expression))
                 {

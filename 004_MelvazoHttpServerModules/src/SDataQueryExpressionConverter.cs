@@ -363,12 +363,11 @@ namespace Melvazo.HttpServer.Modules
             switch (name)
             {
                 case "currentDate":
-                    // Style 101 with eight characters keeps only the first eight characters of the
-                    // date text.
-                    return "CONVERT(VARCHAR(8),GETDATE(),101) AS DateOnly"; // date seulement
+                    // Style 101 gives the ten characters mm/dd/yyyy.
+                    return "CONVERT(VARCHAR(10),GETDATE(),101)"; // date seulement
 
                 case "currentTime":
-                    return "CONVERT(VARCHAR(8),GETDATE(),108) AS HourMinuteSecond"; // heure, minutes et secondes seulement
+                    return "CONVERT(VARCHAR(8),GETDATE(),108)"; // heure, minutes et secondes seulement
 
                 case "currentTimestamp":
                     return "CURRENT_TIMESTAMP";
@@ -383,18 +382,16 @@ namespace Melvazo.HttpServer.Modules
                     return string.Format("DAY({0})", Convert(expression.Arguments[0]));
 
                 case "hour":
-                    // The emitted text includes a column alias, so it only fits where an alias is
-                    // allowed.
-                    return string.Format("DatePart(Hour, {0}) as Hours", Convert(expression.Arguments[0]));
+                    return string.Format("DatePart(Hour, {0})", Convert(expression.Arguments[0]));
 
                 case "minute":
-                    return string.Format("DatePart(Minute, {0}) as Minutes", Convert(expression.Arguments[0]));
+                    return string.Format("DatePart(Minute, {0})", Convert(expression.Arguments[0]));
 
                 case "second":
-                    return string.Format("DatePart(Second, {0}) as Seconds", Convert(expression.Arguments[0]));
+                    return string.Format("DatePart(Second, {0})", Convert(expression.Arguments[0]));
 
                 case "millisecond":
-                    return string.Format("DatePart(MILLISECOND, {0}) as MilliSeconds", Convert(expression.Arguments[0]));
+                    return string.Format("DatePart(MILLISECOND, {0})", Convert(expression.Arguments[0]));
 
                 case "dateAdd":
                     // The first argument is the day count and the second the date, as DATEADD(DAY,
@@ -402,15 +399,13 @@ namespace Melvazo.HttpServer.Modules
                     return string.Format("DATEADD(DAY, {0}, {1})", Convert(expression.Arguments[0]), Convert(expression.Arguments[1])); // date time + quantité ajouté en nombre de jour
 
                 case "dateSub":
-                    // DATEDIFF returns the number of days between its two arguments, not a shifted
-                    // date.
-                    return string.Format("DATEDIFF(DAY, {0}, {1})", Convert(expression.Arguments[0]), Convert(expression.Arguments[1])); // date time + quantité en nombre de jours
+                    return string.Format("DATEADD(DAY, -({0}), {1})", Convert(expression.Arguments[0]), Convert(expression.Arguments[1])); // date time - quantité en nombre de jours
 
                 case "timestampAdd":
                     return string.Format("DATEADD(MILLISECOND, {0}, {1})", Convert(expression.Arguments[0]), Convert(expression.Arguments[1])); // date time + quantité en nombre de millisecondes
 
                 case "timestampSub":
-                    return string.Format("DATEDIFF(MILLISECOND, {0}, {1})", Convert(expression.Arguments[0]), Convert(expression.Arguments[1])); // date time + quantité en nombre de millisecondes
+                    return string.Format("DATEADD(MILLISECOND, -({0}), {1})", Convert(expression.Arguments[0]), Convert(expression.Arguments[1])); // date time - quantité en nombre de millisecondes
 
                 default:
                     return null;
@@ -442,9 +437,8 @@ namespace Melvazo.HttpServer.Modules
 
         private string ConvertQueryLiteralDecimal(SDataQueryLiteralDecimal expression)
         {
-            // Uses the current culture's decimal separator, so a comma culture would write 1,5
-            // instead of 1.5.
-            return String.Format("{0}", expression.Value);
+            // Written with a point, whatever the current culture.
+            return String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", expression.Value);
         }
 
         private string ConvertQueryLiteralDate(SDataQueryLiteralDate expression)

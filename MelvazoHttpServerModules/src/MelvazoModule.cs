@@ -243,7 +243,7 @@ namespace Melvazo.HttpServer.Modules {
             // common
             MelvazoDbUtils dbUtils = new MelvazoDbUtils(MelvazoCommonData, null, true, lang, ConfigIni);
             // file
-            MelvazoDbUtils bdbuFile = new MelvazoDbUtils(MelvazoCommonData, folder, false, lang, ConfigIni);
+            MelvazoDbUtils fileDbUtils = new MelvazoDbUtils(MelvazoCommonData, folder, false, lang, ConfigIni);
             try {
                 List<string> mailTos = new List<string>();
                 string subject = "";
@@ -260,7 +260,7 @@ namespace Melvazo.HttpServer.Modules {
                     subject = subject + " (from " + user.eMail + ")";
                 }
                 
-                string path = bdbuFile.getPdf(docid);
+                string path = fileDbUtils.getPdf(docid);
                 if (!string.IsNullOrEmpty(path)) {
                     attachments.Add(path);
                 }
@@ -282,7 +282,7 @@ namespace Melvazo.HttpServer.Modules {
                 Logger.Error.Error("sendMail: error during sending email", exception);
             } finally {
                 dbUtils.Close();
-                bdbuFile.Close();
+                fileDbUtils.Close();
             }
 
             return true;
@@ -610,7 +610,7 @@ namespace Melvazo.HttpServer.Modules {
         private bool GetDefaultLang(SDataRequest request, IHttpResponse response, IHttpSession session, IHttpRequest req) {
             Logger.Info.Info("GetDefaultLang: Start");
             StringBuilder language = new StringBuilder(10);
-            GetPrivateProfileString("VERSION", "DefaultLang", "", language, 10, MelvazoIni);
+            GetPrivateProfileString("VERSION", "DefaultLang", "", language, language.Capacity, MelvazoIni);
             if (language.ToString() != "") {
                 string languageCode = "";
                 switch (language.ToString()) {
@@ -692,17 +692,17 @@ namespace Melvazo.HttpServer.Modules {
                 Logger.Info.Info("getUserLang: Bad Application");
                 return true;
             }
-            string lang = "";
             string pcid = "";
+            string bckUser = "";
 
             MelvazoDbUtils dbUtilsC = new MelvazoDbUtils(MelvazoCommonData, null, true, "fr-BE", ConfigIni);
             try {
-                request.Parameters.TryGetValue("bckUser", out pcid);
+                request.Parameters.TryGetValue("bckUser", out bckUser);
 
-                if (request.Parameters.TryGetValue("pcid", out lang)) {
+                if (request.Parameters.TryGetValue("pcid", out pcid)) {
 
                     try {
-                        userLang = dbUtilsC.getUserLang(application, lang, pcid);
+                        userLang = dbUtilsC.getUserLang(application, pcid, bckUser);
                     } catch (Exception exception) {
                         Logger.Error.ErrorFormat("MelvazoModule getUserLang: " + exception.Message + ": " + exception.StackTrace);
                     }
@@ -798,11 +798,9 @@ namespace Melvazo.HttpServer.Modules {
                     try {
                         Tree tree = null;
                         if (action == "VALID") {
-                            bool approve = true;
-                            tree = dbUtils.UpdateWorkFlowFile(application, pcid, docId, comment, approve, bckuser, viewModeGlobal);
+                            tree = dbUtils.UpdateWorkFlowFile(application, pcid, docId, comment, true, bckuser, viewModeGlobal);
                         } else if (action == "REFUSE") {
-                            bool refuse = false;
-                            tree = dbUtils.UpdateWorkFlowFile(application, pcid, docId, comment, refuse, bckuser, viewModeGlobal);
+                            tree = dbUtils.UpdateWorkFlowFile(application, pcid, docId, comment, false, bckuser, viewModeGlobal);
                         } else if (action == "COMMENT") {
                             tree = dbUtils.UpdateCommentFile(application, pcid, docId, comment, bckuser);
                         }

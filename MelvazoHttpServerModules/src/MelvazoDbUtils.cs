@@ -74,12 +74,11 @@ namespace Melvazo.HttpServer.Modules
                 }
                 AdsDataReader reader = null;
 
-                AdsCommand command = new AdsCommand();
-                AdsCommand cmdVersion = new AdsCommand(string.Format("SELECT PATH, DMSPATH FROM company WHERE ID=:folder"), this.commonDataConnection);
+                AdsCommand cmdCompany = new AdsCommand(string.Format("SELECT PATH, DMSPATH FROM company WHERE ID=:folder"), this.commonDataConnection);
                 AdsParameter param = new AdsParameter("folder", dossier);
-                cmdVersion.Parameters.Add(param);
+                cmdCompany.Parameters.Add(param);
 
-                reader = cmdVersion.ExecuteExtendedReader();
+                reader = cmdCompany.ExecuteExtendedReader();
                 string path = "";
                 string dmspath = "";
                 if (reader.Read())
@@ -89,11 +88,11 @@ namespace Melvazo.HttpServer.Modules
                 }
                 else
                 {
-                    AdsCommand cmdVersion2 = new AdsCommand(string.Format("SELECT PATH, DMSPATH FROM folders WHERE COMPANYID=:folder"), this.commonDataConnection);
+                    AdsCommand cmdFolders = new AdsCommand(string.Format("SELECT PATH, DMSPATH FROM folders WHERE COMPANYID=:folder"), this.commonDataConnection);
                     param = new AdsParameter("folder", dossier);
-                    cmdVersion2.Parameters.Add(param);
+                    cmdFolders.Parameters.Add(param);
 
-                    reader = cmdVersion2.ExecuteExtendedReader();
+                    reader = cmdFolders.ExecuteExtendedReader();
                     if (reader.Read())
                     {
                         path = getData(reader, "PATH");
@@ -103,11 +102,11 @@ namespace Melvazo.HttpServer.Modules
 
                 try
                 {
-                    AdsCommand cmdVersion3 = new AdsCommand(string.Format("SELECT * FROM LICENCE"), this.commonDataConnection);
-                    AdsDataReader readerVersion = cmdVersion3.ExecuteReader();
-                    if(readerVersion.Read())
+                    AdsCommand cmdLicence = new AdsCommand(string.Format("SELECT * FROM LICENCE"), this.commonDataConnection);
+                    AdsDataReader readerLicence = cmdLicence.ExecuteReader();
+                    if(readerLicence.Read())
                     {
-                        UrgentDay = getInt(readerVersion, "APPROVDAYURGENT");
+                        UrgentDay = getInt(readerLicence, "APPROVDAYURGENT");
                         if (UrgentDay == -1)
                         {
                             // Default value
@@ -570,7 +569,6 @@ namespace Melvazo.HttpServer.Modules
                 return null;
             }
 
-            AdsCommand cmd = new AdsCommand();
             AdsCommand cmdWrite = new AdsCommand();
 
             Encoding localEncoding = Encoding.GetEncoding(1252);
@@ -670,10 +668,8 @@ namespace Melvazo.HttpServer.Modules
                 return null;
             }
 
-            AdsCommand cmd = new AdsCommand();
             AdsDataReader reader = null;
             AdsCommand cmdWriteComment = new AdsCommand();
-            AdsCommand cmdWriteWorkflow = new AdsCommand();
             AdsCommand cmdWriteRow = new AdsCommand();
             Encoding localEncoding = Encoding.GetEncoding(1252);
             // Update status file
@@ -1581,7 +1577,7 @@ namespace Melvazo.HttpServer.Modules
                             }
 
                             string appcomment = "";
-                            string usapstaut = "";
+                            string userStatus = "";
 
                             string status;
                             if (isEncrypt)
@@ -1627,7 +1623,7 @@ namespace Melvazo.HttpServer.Modules
                                         string st = getData(readerWrite, "STATUS");
                                         byte[] commentBlob2 = readerWrite.IsDBNull(readerWrite.GetOrdinal("COMMENTS")) ? null : readerWrite.GetBytes(readerWrite.GetOrdinal("COMMENTS"));
 
-                                        usapstaut = st;
+                                        userStatus = st;
                                         if (commentBlob2 != null)
                                         {
                                             appcomment = localEncoding.GetString(commentBlob2).Replace("\n", "{CR}");
@@ -1655,7 +1651,7 @@ namespace Melvazo.HttpServer.Modules
                                 status = getData(reader, "A_STATUS");
                                 byte[] commentBlob2 = reader.IsDBNull(reader.GetOrdinal("A_COMMENTS")) ? null : reader.GetBytes(reader.GetOrdinal("A_COMMENTS"));
 
-                                usapstaut = status;
+                                userStatus = status;
                                 if (commentBlob2 != null)
                                 {
                                     appcomment = localEncoding.GetString(commentBlob2).Replace("\n", "{CR}");
@@ -1667,7 +1663,7 @@ namespace Melvazo.HttpServer.Modules
                             }
 
 
-                            t2.userstatus = usapstaut;
+                            t2.userstatus = userStatus;
 
                             string default_left = "";
                             string default_right = "";
@@ -2264,7 +2260,6 @@ namespace Melvazo.HttpServer.Modules
         {
             List<string> list = new List<string>();
 
-            AdsCommand cmdWrite = new AdsCommand();
             AdsDataReader readerWrite = null;
 
             readerWrite = new AdsCommand(string.Format("SELECT * FROM COMPANY ORDER BY ID asc"), Connection).ExecuteReader();
@@ -2281,7 +2276,6 @@ namespace Melvazo.HttpServer.Modules
         {
             User user = new User();
 
-            AdsCommand cmdWrite = new AdsCommand();
             AdsDataReader readerWrite = null;
 
             AdsCommand cmdRecord = new AdsCommand(string.Format("SELECT * FROM USERS WHERE PCID=:pcid"), Connection);
@@ -2339,7 +2333,6 @@ namespace Melvazo.HttpServer.Modules
         {
             List<string> list = new List<string>();
 
-            AdsCommand cmdWrite = new AdsCommand();
             AdsDataReader readerWrite = null;
 
             readerWrite = new AdsCommand(string.Format("SELECT * FROM USERS WHERE ISAPPROVAL='Y' OR (ISADMINAPPROVAL=True AND (PEMAIL IS NOT NULL AND PEMAIL <> '')) ORDER BY PCID asc"), Connection).ExecuteReader();
@@ -2356,7 +2349,6 @@ namespace Melvazo.HttpServer.Modules
         {
             List<string> list = new List<string>();
 
-            AdsCommand cmdWrite = new AdsCommand();
             AdsDataReader readerWrite = null;
 
             string rqt= string.Format("SELECT CREATEDBY FROM DM_DOCAPPUSRSTATUS WHERE Upper(DOCID)=:DOCID ORDER BY CREATEDBY asc");
@@ -2381,7 +2373,6 @@ namespace Melvazo.HttpServer.Modules
 
             List<InfoDocUser> list = new List<InfoDocUser>();
 
-            AdsCommand cmdWrite = new AdsCommand();
             AdsDataReader readerWrite = null;
 
             AdsCommand cmdRecord = new AdsCommand(string.Format("SELECT * FROM DM_DOCAPPUSRSTATUS WHERE UPPER(DOCID)=:DOCID ORDER BY CREATEDBY asc"), Connection);
@@ -2416,7 +2407,6 @@ namespace Melvazo.HttpServer.Modules
         {
             List<string> list = new List<string>();
 
-            AdsCommand cmdWrite = new AdsCommand();
             AdsDataReader readerWrite = null;
 
             AdsCommand cmdRecord = new AdsCommand(string.Format("SELECT * FROM USERS WHERE (ISAPPROVAL='Y' OR (ISADMINAPPROVAL=True AND (PEMAIL IS NOT NULL AND PEMAIL <> ''))) AND APPBACKUP=:BACKUP ORDER BY PCID asc"), Connection);
@@ -2433,7 +2423,6 @@ namespace Melvazo.HttpServer.Modules
 
         internal Dictionary<string, Compan> GetNameSuppliers(List<string> listCid)
         {
-            AdsCommand cmdWrite = new AdsCommand();
             AdsDataReader readerWrite = null;
 
             string rqt = string.Format("SELECT CID,CNAME1,EMAILADDRESS FROM AC_COMPAN WHERE UPPER(CID)IN(" + MelvazoUtils.SplitListForIn(listCid) + ")");
@@ -2463,7 +2452,6 @@ namespace Melvazo.HttpServer.Modules
 
         internal Compan GetNameSupplier(string cid)
         {
-            AdsCommand cmdWrite = new AdsCommand();
             AdsDataReader readerWrite = null;
 
             string rqt = string.Format("SELECT CNAME1,EMAILADDRESS FROM AC_COMPAN WHERE UPPER(CID)=:CID");
@@ -2508,7 +2496,6 @@ namespace Melvazo.HttpServer.Modules
 
         internal bool CheckUserApproval(MelvazoApplication application, string pcid, string backupUser)
         {
-            AdsCommand cmdWrite = new AdsCommand();
 
             string rqt = string.Format("SELECT ISAPPROVAL, ISADMINAPPROVAL, PEMAIL FROM {0} E WHERE UPPER(PCID)=:PCID", application.Tables[0]);
             AdsCommand cmd2 = new AdsCommand(rqt, Connection);
@@ -2583,7 +2570,6 @@ namespace Melvazo.HttpServer.Modules
                 return true;
             }
 
-            AdsCommand cmdWrite = new AdsCommand();
 
             string rqt = string.Format("SELECT APPBACKUP FROM {0} E WHERE UPPER(PCID)=:PCID", application.Tables[0]);
             AdsCommand cmd2 = new AdsCommand(rqt, Connection);
@@ -2976,9 +2962,9 @@ namespace Melvazo.HttpServer.Modules
             try
             {
                 cmd = new AdsCommand(string.Format("SELECT CURRENTAPPLEVEL FROM {0}", application.Tables[0]), Connection);
-                Object temp = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 cmd = new AdsCommand(string.Format("SELECT APPLEVEL FROM {0}", application.Tables[1]), Connection);
-                temp = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 return true;
             }
             catch (System.Exception x)
@@ -2993,7 +2979,7 @@ namespace Melvazo.HttpServer.Modules
             try
             {
                 cmd = new AdsCommand(string.Format("SELECT ISADMINAPPROVAL FROM {0}", application.Tables[0]), Connection);
-                Object temp = cmd.ExecuteScalar();
+                cmd.ExecuteScalar();
                 return true;
             }
             catch (System.Exception x)

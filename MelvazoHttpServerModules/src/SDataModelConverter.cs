@@ -34,9 +34,6 @@ namespace Melvazo.HttpServer.Modules
         {
             Adaptor = new ModelAdaptor<ModelConfig>();
             Configs = new Dictionary<string, ModelConfig>();
-
-            // The directory is computed but never stored or used.
-            string dir = new FileInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).Directory.FullName;
         }
 
         #endregion

@@ -170,18 +170,18 @@ namespace Melvazo.HttpServer.Modules
 
         private string ConvertQueryBetween(SDataQueryBetween expression)
         {
-            string exception = Convert(expression.Expression);
+            string value = Convert(expression.Expression);
             string lowerBound = Convert(expression.LowerBound);
             string upperBound = Convert(expression.UpperBound);
 
             // Same rule as binary operations: any null part aborts the conversion.
-            if (exception == null || lowerBound == null || upperBound == null)
+            if (value == null || lowerBound == null || upperBound == null)
             {
                 // throw exception
                 throw new NullReferenceException();
             }
 
-            return String.Format("({0} BETWEEN {1} AND {2})", exception, lowerBound, upperBound);
+            return String.Format("({0} BETWEEN {1} AND {2})", value, lowerBound, upperBound);
         }
 
         /// <summary>

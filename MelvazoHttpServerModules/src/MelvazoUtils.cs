@@ -45,13 +45,13 @@ namespace Melvazo.HttpServer.Modules
 				string result = "";
 
 				// Accepts the folder with or without a trailing backslash.
-				if (iniPath.ToString().EndsWith("\\"))
+				if (iniPath.EndsWith("\\"))
 				{
-					iniPath = iniPath.ToString() + "ads.ini";
+					iniPath = iniPath + "ads.ini";
 				}
 				else
 				{
-					iniPath = iniPath.ToString() + "\\ads.ini";
+					iniPath = iniPath + "\\ads.ini";
 				}
 
 				if (File.Exists(iniPath))
@@ -59,7 +59,7 @@ namespace Melvazo.HttpServer.Modules
 					StringBuilder retVal = new StringBuilder(1000);
 					// The key is the first two characters, e.g. "f:\data\x.pdf" looks up "F:" in
 					// [DRIVES]; path must be at least two characters long or Remove throws.
-					GetPrivateProfileString("DRIVES", path.Remove(2).ToUpper(), "", retVal, 1000, iniPath);
+					GetPrivateProfileString("DRIVES", path.Remove(2).ToUpper(), "", retVal, retVal.Capacity, iniPath);
 					if (!String.IsNullOrEmpty(retVal.ToString()))
 					{
 						// Drops the drive and its separator, e.g. "F:\data\x.pdf" with
@@ -380,7 +380,7 @@ namespace Melvazo.HttpServer.Modules
 						{
 							string exeDir = new FileInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).Directory.FullName;
 							StringBuilder retVal = new StringBuilder(300);
-							GetPrivateProfileString("OPTIONS", "FROM", "", retVal, 300, Path.Combine(exeDir, "config.ini"));
+							GetPrivateProfileString("OPTIONS", "FROM", "", retVal, retVal.Capacity, Path.Combine(exeDir, "config.ini"));
 
 							if (!String.IsNullOrEmpty(retVal.ToString()))
 							{

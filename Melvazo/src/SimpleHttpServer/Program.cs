@@ -62,9 +62,9 @@ namespace SimpleHttpServer
         {
             string configIni = Path.Combine(directory, "config.ini");
             StringBuilder path = new StringBuilder(1000);
-            GetPrivateProfileString("PATHBOB", "PATH", "", path, 1000, configIni);
+            GetPrivateProfileString("PATHBOB", "PATH", "", path, path.Capacity, configIni);
             StringBuilder debug = new StringBuilder(10);
-            GetPrivateProfileString("OPTIONS", "DEBUG", "", debug, 10, configIni);
+            GetPrivateProfileString("OPTIONS", "DEBUG", "", debug, debug.Capacity, configIni);
             LOG = debug.ToString();
 
             XmlConfigurator.Configure(new FileInfo(Path.Combine(directory, "log4net.config")));

@@ -16,11 +16,11 @@ namespace Melvazo.HttpServer.Modules
         /// </summary>
         public JsonAdaptor()
         {
-            this.Key = new System.Func<T, string>(((T elt) => ""));
-            this.Descriptor = new System.Func<T, string>(((T elt) => ""));
-            this.Etag = new System.Func<T, string>(((T elt) => ""));
-            this.Updated = new System.Func<T, System.Nullable<System.DateTime>>(((T elt) => default(System.Nullable<System.DateTime>)));
-            this.Specific = new System.Func<T, System.Collections.Generic.Dictionary<string, object>>(((T elt) => new System.Collections.Generic.Dictionary<string, object>()));
+            this.Key = elt => "";
+            this.Descriptor = elt => "";
+            this.Etag = elt => "";
+            this.Updated = elt => null;
+            this.Specific = elt => new System.Collections.Generic.Dictionary<string, object>();
         }
         public Melvazo.HttpServer.Modules.JsonEntry GenerateEntry(T element)
         {

@@ -12,7 +12,7 @@ namespace Melvazo.HttpServer.Modules
         public System.Collections.Generic.List<object> Objects { get; private set; }
         private void Load(string data)
         {
-            using (Newtonsoft.Json.JsonReader jsonReader = new Newtonsoft.Json.JsonTextReader((System.IO.TextReader)(new System.IO.StringReader(data))))
+            using (Newtonsoft.Json.JsonReader jsonReader = new Newtonsoft.Json.JsonTextReader(new System.IO.StringReader(data)))
             {
                 this.ReadOn(jsonReader);
             }
@@ -45,7 +45,7 @@ namespace Melvazo.HttpServer.Modules
             {
                 while (jsonReader.Read() && jsonReader.TokenType != Newtonsoft.Json.JsonToken.EndArray)
                 {
-                    object value = (object)null;
+                    object value = null;
                     // Only the listed token types give an element. JSON null and unlisted tokens
                     // are dropped, so positions in Objects can differ from those in the source.
                     switch (jsonReader.TokenType)

@@ -88,7 +88,7 @@ namespace Melvazo.HttpServer.Modules
         public override string ToString()
         {
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
-            using (Newtonsoft.Json.JsonWriter jsonWriter = new Newtonsoft.Json.JsonTextWriter((System.IO.TextWriter)(new System.IO.StringWriter(stringBuilder))))
+            using (Newtonsoft.Json.JsonWriter jsonWriter = new Newtonsoft.Json.JsonTextWriter(new System.IO.StringWriter(stringBuilder)))
             {
                 jsonWriter.Formatting = Newtonsoft.Json.Formatting.Indented;
                 this.WriteOn(jsonWriter);
@@ -97,7 +97,7 @@ namespace Melvazo.HttpServer.Modules
         }
         private void Load(string data)
         {
-            using (Newtonsoft.Json.JsonReader jsonReader = new Newtonsoft.Json.JsonTextReader((System.IO.TextReader)(new System.IO.StringReader(data))))
+            using (Newtonsoft.Json.JsonReader jsonReader = new Newtonsoft.Json.JsonTextReader(new System.IO.StringReader(data)))
             {
                 this.ReadOn(jsonReader);
             }

@@ -21,11 +21,11 @@ namespace SimpleHttpServer
 {
     public class X509CertificatesHelper
     {
-        public static readonly string CA_NAME = $"Approval";
+        public static readonly string CA_NAME = "Approval";
         /// <summary>
         /// The computer name is read once, when the type is initialized.
         /// </summary>
-        public static readonly string CN_NAME = $"{SystemInformation.ComputerName}";
+        public static readonly string CN_NAME = SystemInformation.ComputerName;
         #region Constructors
         private X509CertificatesHelper() { }
         #endregion // Constructors
@@ -153,13 +153,13 @@ namespace SimpleHttpServer
 
             var subjectDN = certificate.SubjectDN.ToString();
 
-            var X509CertificateEntry = new X509CertificateEntry(certificate);
+            var certificateEntry = new X509CertificateEntry(certificate);
 
             // The certificate entry and the key entry share the subject DN as their alias, which
             // ties the private key to this certificate inside the PKCS12 store.
-            store.SetCertificateEntry(subjectDN, X509CertificateEntry);
+            store.SetCertificateEntry(subjectDN, certificateEntry);
 
-            store.SetKeyEntry(subjectDN, new AsymmetricKeyEntry(subjectKeyPair.Private), new X509CertificateEntry[] { X509CertificateEntry });
+            store.SetKeyEntry(subjectDN, new AsymmetricKeyEntry(subjectKeyPair.Private), new X509CertificateEntry[] { certificateEntry });
 
             // The in-memory PKCS12 blob is saved and read back with the same empty password. Both
             // calls must use the same value or the import fails.

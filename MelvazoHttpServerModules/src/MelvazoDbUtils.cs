@@ -1318,9 +1318,9 @@ namespace Melvazo.HttpServer.Modules
                         Logger.Request.Info(rqt + " | time : " + (DateTime.Now - dtBefore));
                     }
 
-                    Tree t2 = new Tree();
-                    List<Tree> l2 = new List<Tree>();
-                    string t2_guid = "";
+                    Tree node = new Tree();
+                    List<Tree> companyNodes = new List<Tree>();
+                    string nodeGuid = "";
                     bool skipLine = true;
                     bool editCommentTrace = true;
 
@@ -1382,27 +1382,27 @@ namespace Melvazo.HttpServer.Modules
                         string uguid = getData(reader, fieldPrefix + "DOCID");
                         string unCID = getData(reader, fieldPrefix + "CID");
 
-                        if (!string.IsNullOrEmpty(t2_guid) && t2_guid != uguid)
+                        if (!string.IsNullOrEmpty(nodeGuid) && nodeGuid != uguid)
                         {
-                            if (string.IsNullOrEmpty(t2.guid) && l2 != null)
+                            if (string.IsNullOrEmpty(node.guid) && companyNodes != null)
                             {
-                                l2.Remove(t2);
-                                if (l2.Count == 0 && tree != null && tree.Count != 0)
+                                companyNodes.Remove(node);
+                                if (companyNodes.Count == 0 && tree != null && tree.Count != 0)
                                 {
-                                    tree.Remove(t2.companyName);
+                                    tree.Remove(node.companyName);
                                 }
                             }
                             else
                             {
                                 commentHtml += "</div>";
-                                t2.comment = commentHtml;
-                                t2 = new Tree();
+                                node.comment = commentHtml;
+                                node = new Tree();
                                 commentHtml = "<div id='trace' class='clearfix'>";
                             }
                             skipLine = true;
                             editCommentTrace = true;
                         }
-                        else if (!string.IsNullOrEmpty(t2_guid) && t2_guid == uguid)
+                        else if (!string.IsNullOrEmpty(nodeGuid) && nodeGuid == uguid)
                         {
                             skipLine = false;
                             editCommentTrace = false;
@@ -1410,20 +1410,20 @@ namespace Melvazo.HttpServer.Modules
 
                         if (skipLine)
                         {
-                            t2_guid = uguid;
-                            l2 = new List<Tree>();
+                            nodeGuid = uguid;
+                            companyNodes = new List<Tree>();
                             if (unCID != null)
                             {
                                 if (tree.ContainsKey(unCID))
                                 {
-                                    l2 = tree[unCID];
+                                    companyNodes = tree[unCID];
                                 }
                                 else
                                 {
-                                    tree.Add(unCID, l2);
+                                    tree.Add(unCID, companyNodes);
                                 }
-                                l2.Add(t2);
-                                t2.companyName = unCID;
+                                companyNodes.Add(node);
+                                node.companyName = unCID;
                             }
                         }
                         
@@ -1504,69 +1504,69 @@ namespace Melvazo.HttpServer.Modules
                                 }
                             }
 
-                            t2.guid = uguid;
-                            t2.filename = getData(reader, fieldPrefix + "FILENAME");
-                            t2.name = filname;
+                            node.guid = uguid;
+                            node.filename = getData(reader, fieldPrefix + "FILENAME");
+                            node.name = filname;
                             DateTime filedate = getDate(reader, fieldPrefix + "FILEDATE");
-                            t2.filedate = filedate == DateTime.MinValue ? "" : filedate.ToString("yyyy-MM-dd HH:mm:ss");
+                            node.filedate = filedate == DateTime.MinValue ? "" : filedate.ToString("yyyy-MM-dd HH:mm:ss");
                             int filesize = getInt(reader, fieldPrefix + "FILESIZE");
-                            t2.filesize = filesize == -1 ? "" : filesize.ToString();
-                            t2.bcode = getData(reader, fieldPrefix + "BCODE");
+                            node.filesize = filesize == -1 ? "" : filesize.ToString();
+                            node.bcode = getData(reader, fieldPrefix + "BCODE");
                             
-                            t2.status = getData(reader, fieldPrefix + "STATUS");
-                            t2.context = getData(reader, fieldPrefix + "INTREF");
-                            t2.circuitId = getData(reader, fieldPrefix + "APPCIRCUITID");
-                            t2.currentapplevel = getInt(reader, fieldPrefix + "CURRENTAPPLEVEL").ToString();
+                            node.status = getData(reader, fieldPrefix + "STATUS");
+                            node.context = getData(reader, fieldPrefix + "INTREF");
+                            node.circuitId = getData(reader, fieldPrefix + "APPCIRCUITID");
+                            node.currentapplevel = getInt(reader, fieldPrefix + "CURRENTAPPLEVEL").ToString();
                             string circuitName = "";
-                            if (circuitList.TryGetValue(t2.circuitId, out circuitName))
+                            if (circuitList.TryGetValue(node.circuitId, out circuitName))
                             {
-                                t2.circuitName = circuitName;
+                                node.circuitName = circuitName;
                             }
                             else
                             {
-                                t2.circuitName = t2.circuitId;
+                                node.circuitName = node.circuitId;
                             }
-                            t2.companyName = unCID;
+                            node.companyName = unCID;
                             byte[] appcommentBlob = reader.IsDBNull(reader.GetOrdinal(fieldPrefix + "APPCOMMENTS")) ? null : reader.GetBytes(reader.GetOrdinal(fieldPrefix + "APPCOMMENTS"));
                             
                             if (appcommentBlob != null)
                             {
-                                t2.appComment = localEncoding.GetString(appcommentBlob);
+                                node.appComment = localEncoding.GetString(appcommentBlob);
                             }
                             else
                             {
-                                t2.appComment = "";
+                                node.appComment = "";
                             }
 
                             if (!string.IsNullOrEmpty(guidFocus))
                             {
-                                if (t2.guid == guidFocus)
+                                if (node.guid == guidFocus)
                                 {
-                                    t2.focus = "true";
+                                    node.focus = "true";
                                     focusset = true;
                                 }
                                 else
                                 {
-                                    t2.focus = "false";
+                                    node.focus = "false";
                                 }
                             }
                             else
                             {
                                 if (!focusset)
                                 {
-                                    t2.focus = "true";
+                                    node.focus = "true";
                                     focusset = true;
                                 }
                                 else
                                 {
-                                    t2.focus = "false";
+                                    node.focus = "false";
                                 }
                             }
 
                             DateTime? dateLastRead = null;
                             DateTime? dateHistory = null;
-                            if (updateHistoryList.ContainsKey(t2.guid)) {
-                                dateHistory = updateHistoryList[t2.guid];
+                            if (updateHistoryList.ContainsKey(node.guid)) {
+                                dateHistory = updateHistoryList[node.guid];
                             }
                             try
                             {
@@ -1609,7 +1609,7 @@ namespace Melvazo.HttpServer.Modules
                                     status = " AND STATUS='Z' ";
                                 }
 
-                                string rqt2 = string.Format("SELECT * FROM {0} E  WHERE UPPER(E.DOCID)='{1}' AND UPPER(E.CREATEDBY)='{2}'" + status, application.Tables[1], EscapeSql(t2.guid.ToUpper()), EscapeSql(pcid.ToUpper()));
+                                string rqt2 = string.Format("SELECT * FROM {0} E  WHERE UPPER(E.DOCID)='{1}' AND UPPER(E.CREATEDBY)='{2}'" + status, application.Tables[1], EscapeSql(node.guid.ToUpper()), EscapeSql(pcid.ToUpper()));
                                 AdsCommand cmd2 = new AdsCommand(rqt2, Connection);
 
                                 dtBefore = DateTime.Now;
@@ -1663,7 +1663,7 @@ namespace Melvazo.HttpServer.Modules
                             }
 
 
-                            t2.userstatus = userStatus;
+                            node.userstatus = userStatus;
 
                             string default_left = "";
                             string default_right = "";
@@ -1673,8 +1673,8 @@ namespace Melvazo.HttpServer.Modules
                             string default_attributes = "";
 
 
-                            List<string> subusers = userstatusList[t2.guid];
-                            t2.nbrUser = subusers.Count.ToString();
+                            List<string> subusers = userstatusList[node.guid];
+                            node.nbrUser = subusers.Count.ToString();
                             if (subusers.Count > 4)
                             {
                                 default_left = "4+";
@@ -1682,28 +1682,28 @@ namespace Melvazo.HttpServer.Modules
                             }
                             else
                             {
-                                default_left = t2.nbrUser;
+                                default_left = node.nbrUser;
                                 default_class = "subIndex";
                             }
 
-                            if (string.IsNullOrEmpty(t2.userstatus) || t2.userstatus.ToUpper() == "W" || t2.userstatus.ToUpper() == "R")
+                            if (string.IsNullOrEmpty(node.userstatus) || node.userstatus.ToUpper() == "W" || node.userstatus.ToUpper() == "R")
                             {
                                 default_class += " colorWhite";
                             }
 
                             if (todo == "true")
                             {
-                                if (t2.userstatus == "V")
+                                if (node.userstatus == "V")
                                 {
-                                    t2.iconCls = "tree-leaf-VALID";
+                                    node.iconCls = "tree-leaf-VALID";
                                 }
-                                else if (t2.userstatus == "R")
+                                else if (node.userstatus == "R")
                                 {
-                                    t2.iconCls = "tree-leaf-REFUSE";
+                                    node.iconCls = "tree-leaf-REFUSE";
                                 }
-                                else if (t2.userstatus == "W" || string.IsNullOrEmpty(t2.userstatus))
+                                else if (node.userstatus == "W" || string.IsNullOrEmpty(node.userstatus))
                                 {
-                                    t2.iconCls = "tree-leaf-WAITING";
+                                    node.iconCls = "tree-leaf-WAITING";
                                 }
 
                                 DateTime docDateLimite = DateTime.MinValue;
@@ -1732,7 +1732,7 @@ namespace Melvazo.HttpServer.Modules
                                         }
                                     }
                                 }
-                                t2.nbrDueDays = textDay;
+                                node.nbrDueDays = textDay;
 
                                 if (dateLastRead == DateTime.MinValue)
                                 {
@@ -1753,33 +1753,33 @@ namespace Melvazo.HttpServer.Modules
                             }
                             else
                             {
-                                if (t2.userstatus == "V")
+                                if (node.userstatus == "V")
                                 {
-                                    t2.iconCls = "tree-leaf-VALID";
+                                    node.iconCls = "tree-leaf-VALID";
                                 }
-                                else if (t2.userstatus == "R")
+                                else if (node.userstatus == "R")
                                 {
-                                    t2.iconCls = "tree-leaf-REFUSE";
+                                    node.iconCls = "tree-leaf-REFUSE";
                                 }
-                                else if (t2.userstatus == "P")
+                                else if (node.userstatus == "P")
                                 {
-                                    t2.iconCls = "tree-leaf-PARTIAL";
+                                    node.iconCls = "tree-leaf-PARTIAL";
                                 }
-                                else if (t2.userstatus == "W")
+                                else if (node.userstatus == "W")
                                 {
-                                    t2.iconCls = "tree-leaf-WAITING";
+                                    node.iconCls = "tree-leaf-WAITING";
                                 }
                             }
                             
-                            t2.leaf = true;
-                            t2.text = "<span class='" + default_class + "'>" + default_left + "</span><span" + default_attributes + " id='" + t2.guid + "'><span" + default_value + ">" + t2.name + "</span>" + default_right + "</span>";
+                            node.leaf = true;
+                            node.text = "<span class='" + default_class + "'>" + default_left + "</span><span" + default_attributes + " id='" + node.guid + "'><span" + default_value + ">" + node.name + "</span>" + default_right + "</span>";
 
-                            t2.commentUser = appcomment;
+                            node.commentUser = appcomment;
                         }
 
                         if (isEncrypt)
                         {
-                            string rqt2 = string.Format("SELECT * FROM {0} E WHERE UPPER(E.DOCID)='{1}' ORDER BY CREATEDON desc", application.Tables[3], EscapeSql(t2.guid.ToUpper()));
+                            string rqt2 = string.Format("SELECT * FROM {0} E WHERE UPPER(E.DOCID)='{1}' ORDER BY CREATEDON desc", application.Tables[3], EscapeSql(node.guid.ToUpper()));
                             AdsCommand cmd2 = new AdsCommand(rqt2, Connection);
 
                             dtBefore = DateTime.Now;
@@ -1937,18 +1937,18 @@ namespace Melvazo.HttpServer.Modules
                             }
                         }
                     }
-                    if (string.IsNullOrEmpty(t2.guid) && l2 != null)
+                    if (string.IsNullOrEmpty(node.guid) && companyNodes != null)
                     {
-                        l2.Remove(t2);
-                        if (l2.Count == 0 && tree != null && tree.Count != 0)
+                        companyNodes.Remove(node);
+                        if (companyNodes.Count == 0 && tree != null && tree.Count != 0)
                         {
-                            tree.Remove(t2.companyName);
+                            tree.Remove(node.companyName);
                         }
                     }
                     else
                     {
                         commentHtml += "</div>";
-                        t2.comment = commentHtml;
+                        node.comment = commentHtml;
                     }
                     reader.Close();
                     if (isEncrypt)
